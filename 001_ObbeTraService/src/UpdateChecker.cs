@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -28,11 +29,14 @@ public sealed class UpdateChecker : BackgroundService
 
     private readonly ILogger<UpdateChecker> _log;
     private readonly IHttpClientFactory _httpFactory;
+    private readonly string _manifestUrl;
 
-    public UpdateChecker(ILogger<UpdateChecker> log, IHttpClientFactory httpFactory)
+    public UpdateChecker(ILogger<UpdateChecker> log, IHttpClientFactory httpFactory, IConfiguration config)
     {
         _log = log;
         _httpFactory = httpFactory;
+        // The setting UpdateManifestUrl points the check elsewhere (e.g. a local stand-in).
+        _manifestUrl = config["UpdateManifestUrl"] ?? ManifestUrl;
     }
 
     protected override async Task ExecuteAsync(CancellationToken ct)
@@ -54,7 +58,7 @@ public sealed class UpdateChecker : BackgroundService
         // Set before the first request; HttpClient throws if Timeout is changed after it has sent
         // one.
         http.Timeout = TimeSpan.FromSeconds(30);
-        var manifest = await http.GetStringAsync(ManifestUrl, ct);
+        var manifest = await http.GetStringAsync(_manifestUrl, ct);
         var (latest, url, sha256) = ParseManifest(manifest);   // (version, url, sha256)
         if (latest is null || url is null || sha256 is null) return;
         if (!Version.TryParse(latest, out var available)) return;
