@@ -31,11 +31,11 @@ public class EnforcementTests
 
         var state = new BlockState();
         using var enforcer = new ProcessEnforcer(NullLogger<ProcessEnforcer>.Instance, state);
-        var pipe = new PipeServer(StatusPipe.Name, new StatusPipe(state).HandleAsync, NullLogger.Instance);
+        var pipe = new PipeServer(PipeCommands.StatusPipe, new PipeCommands(state, null!).StatusAsync, NullLogger.Instance);
         await pipe.StartAsync(CancellationToken.None);
         try
         {
-            Assert.Equal("{\"time\":\"none\",\"app\":null,\"appAt\":0}", await AskPipe(StatusPipe.Name, "status"));
+            Assert.Equal("{\"time\":\"none\",\"app\":null,\"appAt\":0}", await AskPipe(PipeCommands.StatusPipe, "status"));
             var composite = new CompositeEnforcer([enforcer], NullLogger<CompositeEnforcer>.Instance);
             await composite.ApplyAsync(new DevicePolicy
             {
@@ -43,7 +43,7 @@ public class EnforcementTests
             }, CancellationToken.None);
 
             Assert.True(victim.WaitForExit(10_000));
-            using var status = JsonDocument.Parse((await AskPipe(StatusPipe.Name, "status"))!);
+            using var status = JsonDocument.Parse((await AskPipe(PipeCommands.StatusPipe, "status"))!);
             Assert.Equal(name, status.RootElement.GetProperty("app").GetString());
             Assert.InRange(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - status.RootElement.GetProperty("appAt").GetInt64(), 0, 15_000);
             Assert.Equal("none", status.RootElement.GetProperty("time").GetString());
