@@ -16,6 +16,7 @@ internal static class Branding
     public static readonly Color Primary = ColorTranslator.FromHtml("#22C3B0");
     public static readonly Color Teal = ColorTranslator.FromHtml("#16C2AC");
     public static readonly Color OnPrimary = ColorTranslator.FromHtml("#052723");
+    public static readonly Color Danger = ColorTranslator.FromHtml("#FF6B5E");
     public const string FontFamily = "Segoe UI";
 
     /// <summary>

@@ -20,13 +20,13 @@ internal static class Screenshots
 
         Shot(outDir, "01-link", () =>
         {
-            var w = new MainWindow(startTray: true);
+            var w = new MainWindow(preview: true);
             w.PreviewLink();
             return w;
         });
         Shot(outDir, "02-pairing", () =>
         {
-            var w = new MainWindow(startTray: true);
+            var w = new MainWindow(preview: true);
             w.PreviewPairing();
             return w;
         });
@@ -62,7 +62,7 @@ internal static class Screenshots
             // Width and height are at least 1 because a Bitmap cannot have a zero size.
             int w = System.Math.Max(1, form.Width), h = System.Math.Max(1, form.Height);
             using var bmp = new Bitmap(w, h);
-            form.DrawToBitmap(bmp, new Rectangle(0, 0, w, h));
+            form.DrawToBitmapWithChildren(bmp, new Rectangle(0, 0, w, h));
             bmp.Save(System.IO.Path.Combine(dir, name + ".png"), ImageFormat.Png);
         }
         catch (System.Exception ex)
