@@ -273,9 +273,9 @@ internal sealed class SetupWizard : Form
             {
                 // AccountPlan decides whether this demotion may go ahead. A Block outcome keeps
                 // the user on this screen with the reason shown. Any other outcome that is not
-                // Proceed moves on without demoting.
+                // Possible moves on without demoting.
                 var check = AccountPlan.Evaluate(users, pick!);
-                if (check.Outcome == DemotionOutcome.Proceed)
+                if (check.Outcome == DemotionOutcome.Possible)
                 {
                     // The bool result is not checked here, so a failed demotion still continues to
                     // installing.
