@@ -38,12 +38,9 @@ internal static class Installer
         using var key = Registry.LocalMachine.CreateSubKey(UninstallKey);
         key.SetValue("DisplayName", "رفيق");
         key.SetValue("DisplayIcon", setup);
-        key.SetValue("Publisher", "Obdanor");
         key.SetValue("InstallLocation", installDir);
         key.SetValue("UninstallString", $"\"{setup}\" --uninstall");
         key.SetValue("QuietUninstallString", $"\"{setup}\" --uninstall --silent");
-        key.SetValue("NoModify", 1, RegistryValueKind.DWord);
-        key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
     }
 
     /// <summary>--install-service: the service beside the setup, started. 0 when it runs.</summary>
