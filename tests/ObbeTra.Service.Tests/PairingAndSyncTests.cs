@@ -33,7 +33,7 @@ public class PairingAndSyncTests
     public async Task PairingLinksThenWebSessionAndAppRequestsUseTheToken()
     {
         using var api = new ParentApi(5181);
-        File.Delete(AgentConfig.FilePath);
+        if (File.Exists(AgentConfig.FilePath)) File.Delete(AgentConfig.FilePath);
         var commands = new PipeCommands(new BlockState(), new DeviceApi(Http));
         Assert.Equal("{\"error\":\"not-paired\"}", await commands.WebSessionAsync("web-session", default));
         Assert.Equal("{\"error\":\"not-paired\"}", await commands.StatusAsync("request-app-open:chrome", default));

@@ -41,7 +41,7 @@ public sealed class ParentApi : IDisposable
     {
         _process.Kill();
         _process.Dispose();
-        if (_savedConfig is null) File.Delete(AgentConfig.FilePath);
-        else File.WriteAllText(AgentConfig.FilePath, _savedConfig);
+        if (_savedConfig is not null) File.WriteAllText(AgentConfig.FilePath, _savedConfig);
+        else if (File.Exists(AgentConfig.FilePath)) File.Delete(AgentConfig.FilePath);
     }
 }

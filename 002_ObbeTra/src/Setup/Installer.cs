@@ -68,7 +68,7 @@ internal static class Installer
             return 1;
         RunServiceTeardown();
         Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false);
-        File.Delete(AgentConfig.FilePath);
+        if (File.Exists(AgentConfig.FilePath)) File.Delete(AgentConfig.FilePath);
         if (Directory.Exists(InstallDir)) Directory.Delete(InstallDir, recursive: true);
         return 0;
     }
