@@ -50,13 +50,18 @@ public class TrayTests
             status = "{\"time\":\"none\",\"app\":null,\"appAt\":0}";
             Assert.True(Ui.Pump(() => Ui.Open<TimeBlockWindow>() is null));
 
-            // The first block seen after start happened before it and is not shown; a newer one is.
+            // After readings without an app, the first block is shown, and so is a newer one.
             long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             status = "{\"time\":\"none\",\"app\":\"discord\",\"appAt\":" + Now() + "}";
-            Polls(2);
-            Assert.Null(Ui.Open<BlockedAppWindow>());
+            Assert.True(Ui.Pump(() => Ui.Open<BlockedAppWindow>()?.AppRef == "discord"));
             status = "{\"time\":\"none\",\"app\":\"chrome\",\"appAt\":" + Now() + "}";
             Assert.True(Ui.Pump(() => Ui.Open<BlockedAppWindow>()?.AppRef == "chrome"));
+
+            // A block already there at a new start's first reading happened before it: not shown.
+            Ui.Open<BlockedAppWindow>()!.Close();
+            using var again = new TrayContext(new EventWaitHandle(false, EventResetMode.AutoReset));
+            Polls(3);
+            Assert.Null(Ui.Open<BlockedAppWindow>());
         });
     }
 

@@ -151,15 +151,15 @@ internal sealed class TrayContext : ApplicationContext
 
     private void DriveAppBlock(string? app, long appAt)
     {
-        if (app is null || appAt <= 0) return;
-        // The first non-empty block seen after start only records its timestamp, so a block that
-        // happened before launch is never shown.
+        // The first status reading after start, whatever it holds, only records its timestamp, so
+        // a block that happened before launch is never shown.
         if (!_appPrimed)            // أول قراءة بعد التشغيل = حظر سابق: لا نُظهر ما مضى
         {
             _appPrimed = true;
             _lastAppAt = appAt;
             return;
         }
+        if (app is null || appAt <= 0) return;
         // Only a strictly newer appAt opens a notice; repeated polls of the same block are
         // ignored.
         if (appAt <= _lastAppAt) return;
