@@ -110,14 +110,16 @@ internal static class AuthenticodeVerifier
                 int rc = WinVerifyTrust(0, ref action, pData);
                 // The verify call allocates state data in hWVTStateData, and a second call with
                 // the close action is needed to release it.
-                data.dwStateAction = WTD_STATEACTION_CLOSE;
-                // The struct is written back over the same buffer so the close call receives the
+                // The struct is read back from the buffer first, so the close call receives the
                 // state handle set by the verify call.
+                data = Marshal.PtrToStructure<WINTRUST_DATA>(pData);
+                data.dwStateAction = WTD_STATEACTION_CLOSE;
                 Marshal.StructureToPtr(data, pData, true);
                 WinVerifyTrust(0, ref action, pData);
                 return rc == 0;
             }
-            finally { Marshal.FreeHGlobal(pData); }
+            // The path string that StructureToPtr allocated for the file info is freed with it.
+            finally { Marshal.FreeHGlobal(pData); Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pInfo); }
         }
         catch { return false; }
         finally { Marshal.FreeHGlobal(pInfo); }

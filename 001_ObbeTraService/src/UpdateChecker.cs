@@ -76,11 +76,15 @@ public sealed class UpdateChecker : BackgroundService
         var tmp = Path.Combine(Path.GetTempPath(), $"ObdanorSetup-{availableCmp}.exe");
         var bytes = await http.GetByteArrayAsync(url, ct);
         await File.WriteAllBytesAsync(tmp, bytes, ct);
+        // Held open, shared for reading only, from before the checks until the installer has
+        // started, so the file that runs cannot be written, renamed or replaced after it passed.
+        using var hold = new FileStream(tmp, FileMode.Open, FileAccess.Read, FileShare.Read);
         // Both the hash and the signature must pass before anything runs; failure leaves nothing
         // launched.
         if (!VerifyDownload(tmp, sha256))
         {
             _log.LogWarning("Downloaded update failed verification — discarding.");
+            hold.Dispose();
             try { File.Delete(tmp); } catch { /* ignore */ }
             return;
         }
