@@ -53,8 +53,33 @@ public class SetupTests
             var combo = Ui.All<ComboBox>(wizard).Single();
             Assert.Equal(["Parent", "Faisal"], combo.Items.Cast<string>());
             combo.SelectedItem = "Faisal";
+
+            // A demotion that fails (Faisal has left the group meanwhile) warns and stays here.
+            var accounts = File.ReadAllText(host.Accounts);
+            File.WriteAllText(host.Accounts, accounts.Replace("Faisal,True,True", "Faisal,True,False"));
+            var warned = "";
+            using (var closer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                closer.Tick += (_, _) =>
+                {
+                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "تنبيه").ToArray()) { warned = box.Text; box.Close(); }
+                };
+                closer.Start();
+                Button(wizard, "تحويل وتابع").PerformClick();
+            }
+            Assert.Equal("تنبيه", warned);
+            Assert.NotNull(Button(wizard, "تحويل وتابع"));
+
+            // An install step that throws shows its error and a retry, not the done screen.
+            File.WriteAllText(host.Accounts, accounts);
+            var blocker = Path.Combine(host.Scratch, "Obdanor");
+            File.WriteAllText(blocker, "");
             Button(wizard, "تحويل وتابع").PerformClick();
-            Assert.True(Ui.Pump(() => Button(wizard, "إغلاق") is not null, 60));
+            Assert.True(Ui.Pump(() => Button(wizard, "حاول مجددًا") is not null, 60));
+            Assert.Contains(Ui.All<Label>(wizard), l => l.Text.StartsWith("تعذّر إكمال التثبيت"));
+            File.Delete(blocker);
+            Button(wizard, "حاول مجددًا").PerformClick();
+            Assert.True(Ui.Pump(() => Ui.All<Label>(wizard).Any(l => l.Text.StartsWith("تمّ!")), 60));
         });
         Assert.Contains("Faisal,True,False", File.ReadAllText(host.Accounts));
         var installed = Path.Combine(host.Scratch, "Obdanor");

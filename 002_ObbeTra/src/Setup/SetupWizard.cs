@@ -271,15 +271,17 @@ internal sealed class SetupWizard : Form
             var pick = combo.SelectedItem?.ToString();
             if (!string.IsNullOrWhiteSpace(pick))
             {
-                // AccountPlan decides whether this demotion may go ahead. A Block outcome keeps
-                // the user on this screen with the reason shown. Any other outcome that is not
-                // Possible moves on without demoting.
+                // AccountPlan decides whether this demotion may go ahead. A Block outcome, or a
+                // demotion that fails, keeps the user on this screen with the reason shown. Any
+                // other outcome that is not Possible moves on without demoting.
                 var check = AccountPlan.Evaluate(users, pick!);
                 if (check.Outcome == DemotionOutcome.Possible)
                 {
-                    // The bool result is not checked here, so a failed demotion still continues to
-                    // installing.
-                    WindowsAccounts.DemoteToStandard(pick!);
+                    if (!WindowsAccounts.DemoteToStandard(pick!))
+                    {
+                        MessageBox.Show($"تعذّر تحويل «{pick}» — نفّذها يدويًّا من إعدادات الحسابات.", "تنبيه", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        return;
+                    }
                 }
                 else if (check.Outcome == DemotionOutcome.Block)
                 {
@@ -309,6 +311,7 @@ internal sealed class SetupWizard : Form
         SetBody(Title("نُفعّل الحماية…"), Spacer(4), Spinner(), Spacer(8), log);
         // Install work runs off the UI thread. Progress text is passed back through BeginInvoke,
         // because the label belongs to the UI thread.
+        string? failure = null;
         await Task.Run(() =>
         {
             void Log(string m) => BeginInvoke(new Action(() => log.Text = m));
@@ -325,8 +328,10 @@ internal sealed class SetupWizard : Form
                 Log("نُسجّل رفيق في «إضافة/إزالة البرامج»…");
                 Installer.RegisterUninstall(_installDir);
             }
-            catch (Exception e) { Log("تعذّر إكمال التثبيت: " + e.Message); }
+            catch (Exception e) { Log(failure = "تعذّر إكمال التثبيت: " + e.Message); }
         });
+        // A failed step shows its error with a retry, never the done screen.
+        if (failure is not null) { ShowError(failure, ShowInstalling); return; }
         ShowDone();
     }
 
