@@ -445,7 +445,8 @@ internal sealed class SetupWizard : Form
         using var png = new QRCoder.PngByteQRCode(data);
         // Each QR module is drawn as 10 pixels, with a quiet zone around the code.
         var bytes = png.GetGraphic(10, true);
-        using var ms = new MemoryStream(bytes);
+        // GDI+ reads the stream for as long as the bitmap lives, so it is left open.
+        var ms = new MemoryStream(bytes);
         return new Bitmap(ms);
     }
 

@@ -377,7 +377,8 @@ internal sealed class MainWindow : Form
         using var data = gen.CreateQrCode(payload, QRCoder.QRCodeGenerator.ECCLevel.Q);
         // 10 pixels per module; true draws the quiet zone, which scanners need.
         var png = new QRCoder.PngByteQRCode(data).GetGraphic(10, true);
-        using var ms = new MemoryStream(png);
+        // GDI+ reads the stream for as long as the bitmap lives, so it is left open.
+        var ms = new MemoryStream(png);
         return new Bitmap(ms);
     }
 
@@ -387,8 +388,13 @@ internal sealed class MainWindow : Form
         var old = _body.Controls.Cast<Control>().ToArray();
         _body.Controls.Clear();
         // Removed controls are disposed by hand, since Clear alone detaches them without freeing
-        // their handles or images.
-        foreach (var c in old) c.Dispose();
+        // their handles or images; a PictureBox leaves its image to its owner, so that goes first.
+        static void FreeImages(Control c)
+        {
+            if (c is PictureBox p) p.Image?.Dispose();
+            foreach (Control k in c.Controls) FreeImages(k);
+        }
+        foreach (var c in old) { FreeImages(c); c.Dispose(); }
         content.Dock = DockStyle.Fill;
         _body.Controls.Add(content);
         _body.ResumeLayout(true);
